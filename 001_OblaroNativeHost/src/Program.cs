@@ -483,4 +483,33 @@ internal static class ComputerCommand {
   private static IEnumerable<string> CastStrings(this System.Collections.ICollection values) { foreach (string value in values) yield return value; }
 }
 
+internal static class ForegroundApp {
+  [DllImport("user32.dll")]
+  private static extern IntPtr GetForegroundWindow();
+
+  [DllImport("user32.dll", SetLastError = true)]
+  private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+
+  [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+  private static extern int GetWindowText(IntPtr window, StringBuilder text, int maximum);
+
+  internal static int Run() {
+    var serializer = new JavaScriptSerializer();
+    Console.OutputEncoding = new UTF8Encoding(false);
+    try {
+      var window = GetForegroundWindow();
+      uint processId;
+      if (window == IntPtr.Zero || GetWindowThreadProcessId(window, out processId) == 0 || processId == 0) throw new InvalidOperationException("no_foreground_window");
+      var title = new StringBuilder(512);
+      var length = GetWindowText(window, title, title.Capacity);
+      using (var process = Process.GetProcessById((int)processId)) {
+        Console.WriteLine(serializer.Serialize(new { ok = true, process_id = processId, process_name = process.ProcessName,
+          path = process.MainModule.FileName, title = title.ToString(0, Math.Max(0, length)) }));
+      }
+      Console.Out.Flush();
+      return 0;
+    } catch { Console.WriteLine(serializer.Serialize(new { ok = false, error = "Aucune application au premier plan ne peut être lue." })); Console.Out.Flush(); return 1; }
+  }
+}
+
 }
