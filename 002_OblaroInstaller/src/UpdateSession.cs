@@ -77,7 +77,7 @@ namespace Oblaro.Installer {
 
     static class PayloadInfo {
         public const string Version = "0.1.35";
-        public const string Hash = "";
+        public const string Hash = PayloadHash.Value;
     }
 
     sealed class UpdateSession : IDisposable {
