@@ -29,7 +29,7 @@ namespace Oblaro.Tests {
           Assert.Equal(false, Run(display, out exitCode)["ok"]);
           Assert.Equal(1, exitCode);
           terminal = Host.Start("xterm", "-T \"Fenêtre Oblaro\"", Path.GetTempPath(), display);
-          using (var focus = Host.Start("xdotool", "search --sync --name Oblaro windowfocus", Path.GetTempPath(), display)) focus.WaitForExit();
+          using (var focus = Host.Start("xdotool", "search --sync --name Oblaro windowfocus", Path.GetTempPath(), display)) focus.WaitForExit(30000);
           var result = Run(display, out exitCode);
           Assert.Equal(true, result["ok"]);
           Assert.Equal(0, exitCode);
