@@ -73,8 +73,9 @@ int AssignProcessToJobObject(intptr_t job, intptr_t process) {
   if (watcher == 0) {
     char ignored;
     setpgid(0, 0);
+    /* The watcher keeps only the read end, and children never inherit the write end, so the read
+       returns when the process exits. */
     for (int fd = 0; fd < 1024; fd++) if (fd != ends[0]) close(fd);
-    /* The write end closes only when the process exits, since children never inherit it. */
     while (read(ends[0], &ignored, 1) != 0) {}
     kill(-group, SIGKILL);
     _exit(0);
