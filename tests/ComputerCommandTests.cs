@@ -14,7 +14,7 @@ namespace Oblaro.Tests {
 
     /// <summary>Runs the host with --computer-command from the repository's root, where the README's install step puts PowerShell, and keeps its input open until the result line.</summary>
     Dictionary<string, object> Run(object request) {
-      using (var host = Host.Start(Path.Combine(Host.Folder, "OblaroNativeHost"), "--computer-command", folder)) {
+      using (var host = Host.StartHost(folder, "--computer-command")) {
         host.StandardInput.WriteLine(Host.Json.Serialize(request));
         host.StandardInput.Flush();
         while (true) {
@@ -54,8 +54,10 @@ namespace Oblaro.Tests {
       Assert.Equal(false, result["ok"]);
       Assert.NotEmpty(running);
       var child = "/proc/" + ((string)result["stdout"]).Trim() + "/stat";
-      for (var wait = 0; wait < 50 && File.Exists(child) && File.ReadAllText(child).Split(')')[1].Trim()[0] != 'Z'; wait++) Thread.Sleep(100);
-      Assert.True(!File.Exists(child) || File.ReadAllText(child).Split(')')[1].Trim()[0] == 'Z');
+      // A killed child that nothing reaps stays as a zombie (state Z).
+      Func<bool> gone = () => !File.Exists(child) || File.ReadAllText(child).Split(')')[1].Trim()[0] == 'Z';
+      for (var wait = 0; wait < 50 && !gone(); wait++) Thread.Sleep(100);
+      Assert.True(gone());
     }
 
     [Theory]

@@ -8,7 +8,7 @@ using Xunit;
 namespace Oblaro.Tests {
   public sealed class ForegroundAppTests {
     static Dictionary<string, object> Run(string display, out int exitCode) {
-      using (var host = Host.Start(Path.Combine(Host.Folder, "OblaroNativeHost"), "--foreground-app", Path.GetTempPath(), display)) {
+      using (var host = Host.StartHost(Path.GetTempPath(), "--foreground-app", display)) {
         var line = host.StandardOutput.ReadLine();
         host.WaitForExit();
         exitCode = host.ExitCode;

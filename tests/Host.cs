@@ -30,8 +30,8 @@ namespace Oblaro.Tests {
       return Process.Start(start);
     }
 
-    internal static Process StartHost(string userData, string argument = Origin) {
-      return Start(Path.Combine(Folder, "OblaroNativeHost"), argument, userData);
+    internal static Process StartHost(string userData, string argument = Origin, string display = null) {
+      return Start(Path.Combine(Folder, "OblaroNativeHost"), argument, userData, display);
     }
 
     internal static void Write(Process host, byte[] frame) {
