@@ -101,7 +101,7 @@ namespace Oblaro.Tests {
 
     [Fact]
     public void BridgeRelaysMessagesBothWays() {
-      Host.StartApp(userData);
+      var app = Host.StartApp(userData);
       using (var host = Host.StartHost(userData)) {
         Host.Write(host, Host.Frame(new { type = "bridge-connect", version = "1" }));
         var ready = Host.Read(host);
@@ -111,6 +111,10 @@ namespace Oblaro.Tests {
         Assert.Equal("aller", Host.Read(host)["text"]);
         Host.Write(host, Host.Frame(new { id = 2, text = "retour é" }));
         Assert.Equal("retour é", Host.Read(host)["text"]);
+        // The app hanging up ends the bridge, though the browser keeps its side open.
+        app.Kill();
+        Assert.True(host.WaitForExit(5000));
+        Assert.Equal(0, host.ExitCode);
       }
     }
   }

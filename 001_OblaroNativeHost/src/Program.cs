@@ -66,7 +66,7 @@ internal static class Program {
     using (var pipe = ConnectToApp(userData, false, 24))
     {
       if (pipe == null) throw new IOException("oblaro_unavailable");
-      using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, true))
+      using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, false))
       using (var reader = new StreamReader(pipe, new UTF8Encoding(false), false, 4096, true))
       {
         writer.AutoFlush = true;
@@ -87,9 +87,10 @@ internal static class Program {
           } catch (Exception error) {
             outputFailure = error;
           } finally {
-            // Closing the browser input when the app side ends makes the read loop below throw and
-            // leave.
+            // Closing the browser input does not break a read that is already waiting on it, so when
+            // the app side ends cleanly the host exits here.
             try { chromeInput.Close(); } catch { }
+            if (outputFailure == null) Environment.Exit(0);
           }
         });
         output.IsBackground = true;
@@ -102,9 +103,9 @@ internal static class Program {
           }
         } catch (EndOfStreamException) {
         } finally {
-          // Closing the pipe ends the output thread's ReadLine; the join is capped at one second
-          // because the thread is background.
-          try { pipe.Close(); } catch { }
+          // Closing the writer flushes it and closes the pipe, which ends the output thread's
+          // ReadLine; the join is capped at one second because the thread is background.
+          try { writer.Close(); } catch { }
           output.Join(1000);
         }
         // End of stream and IO errors are normal ways for either side to hang up; anything else is
