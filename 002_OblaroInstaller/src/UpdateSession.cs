@@ -192,6 +192,7 @@ namespace Oblaro.Installer {
                 prepared = true;
                 Send("prepared");
             } catch {
+                preparing = false;
                 Fail("La vérification du paquet a échoué. L’application n’a pas été fermée.");
                 Send("failed");
             }
