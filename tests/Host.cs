@@ -14,7 +14,7 @@ namespace Oblaro.Tests {
   /// <summary>Starts the host's native executable and the app stand-in from the build's folder, as the browser and the host do.</summary>
   static class Host {
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-    internal static readonly string Folder = Path.Combine(Root, "001_OblaroNativeHost", "bin", "Debug", "net48");
+    internal static readonly string Folder = Path.Combine(Root, "OblaroNativeHost", "bin", "Debug", "net48");
     internal const string Origin = "chrome-extension://your-extension-id-1/";
     internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 

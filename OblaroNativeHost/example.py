@@ -2,7 +2,7 @@
 """The browser's part: starts the native host as the browser does, sends the first JSON message as a
 frame and prints each reply frame. For bridge-connect, each further message is forwarded once the
 bridge is ready, and the frames relayed back are printed.
-Usage: python3 001_OblaroNativeHost/example.py '{"type":"wake-oblaro"}' ['{"more":1}' ...]"""
+Usage: python3 OblaroNativeHost/example.py '{"type":"wake-oblaro"}' ['{"more":1}' ...]"""
 import json, os, struct, subprocess, sys
 
 folder = os.path.join(os.path.dirname(os.path.abspath(__file__)), "bin", "Debug", "net48")
