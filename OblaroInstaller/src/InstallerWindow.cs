@@ -34,20 +34,20 @@ namespace Oblaro.Installer {
       update = updateMode;
       // The window and every named part come from the embedded Window.xaml, so Part<T> returns
       // null for any name that markup lacks and the following lines would throw.
-      using (Stream x = Assembly.GetExecutingAssembly().GetManifestResourceStream("Window.xaml")) window = (Window)XamlReader.Load(x);
+      using (Stream xaml = Assembly.GetExecutingAssembly().GetManifestResourceStream("Window.xaml")) window = (Window)XamlReader.Load(xaml);
       using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("app-icon.png")) {
-        BitmapImage i = new BitmapImage();
-        i.BeginInit();
+        BitmapImage bitmap = new BitmapImage();
+        bitmap.BeginInit();
         // OnLoad decodes the whole image during EndInit, which lets the resource stream be
         // disposed when the using block ends; Freeze makes the bitmap shareable across threads.
-        i.CacheOption = BitmapCacheOption.OnLoad;
-        i.StreamSource = icon;
-        i.EndInit();
-        i.Freeze();
-        Part<Image>("BrandImage").Source = i;
-        window.Icon = i;
+        bitmap.CacheOption = BitmapCacheOption.OnLoad;
+        bitmap.StreamSource = icon;
+        bitmap.EndInit();
+        bitmap.Freeze();
+        Part<Image>("BrandImage").Source = bitmap;
+        window.Icon = bitmap;
       }
-      Part<TextBlock>("VersionLabel").Text = "OBLARO 0.1.35  ·  WINDOWS 10 / 11";
+      Part<TextBlock>("VersionLabel").Text = "OBLARO " + PayloadInfo.Version + "  ·  WINDOWS 10 / 11";
       if (update) { window.Title = "Mise à jour Oblaro"; Part<TextBlock>("FooterNote").Text = "Votre compte et vos données sont conservés."; }
       window.TaskbarItemInfo = new TaskbarItemInfo();
       // Keeps the fill proportional when the track resizes, e.g. a 400 px track at progress 43
@@ -109,7 +109,7 @@ namespace Oblaro.Installer {
       if (update) SetUpdateText(next, percent);
     }
     private void SetUpdateText(InstallStage next, double percent) {
-      Part<TextBlock>("Eyebrow").Text = "OBLARO ÉVOLUE AVEC VOUS"; Part<TextBlock>("Description").Text = "Vos agents, vos conversations, vos réglages.\nTout reste à sa place."; Part<TextBlock>("VersionLabel").Text = "OBLARO  " + (UpdateVersion ?? "0.1.35") + "  ·  MISE À JOUR"; Part<TextBlock>("Percentage").Text = "";
+      Part<TextBlock>("Eyebrow").Text = "OBLARO ÉVOLUE AVEC VOUS"; Part<TextBlock>("Description").Text = "Vos agents, vos conversations, vos réglages.\nTout reste à sa place."; Part<TextBlock>("VersionLabel").Text = "OBLARO  " + (UpdateVersion ?? PayloadInfo.Version) + "  ·  MISE À JOUR"; Part<TextBlock>("Percentage").Text = "";
       // Download progress is clamped to 0..100, so 120 shows "100 %" and -5 shows "0 %".
       if (next == InstallStage.Checking || next == InstallStage.Downloading) { Part<TextBlock>("Heading").Text = "La suite\nse prépare."; Part<TextBlock>("Stage").Text = next == InstallStage.Checking ? "Recherche d’une mise à jour" : "Téléchargement en cours"; Part<TextBlock>("Detail").Text = "Vous pouvez continuer à utiliser Oblaro. L’installation attendra votre accord."; Part<Button>("PrimaryButton").Content = "Téléchargement…"; if (next == InstallStage.Downloading) { progress = Math.Max(0, Math.Min(100, percent)); Part<TextBlock>("Percentage").Text = Math.Floor(progress) + " %"; Part<Border>("Fill").Width = Part<Grid>("Track").ActualWidth * progress / 100; window.TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Normal; window.TaskbarItemInfo.ProgressValue = progress / 100; } else window.TaskbarItemInfo.ProgressState = TaskbarItemProgressState.Indeterminate; return; }
       // An update that is ready to install shows a full bar even though SetStage emptied it.
@@ -176,7 +176,6 @@ namespace Oblaro.Installer {
         if (frame == InstallStage.Installing) { TranslateTransform transform = (TranslateTransform)Part<Border>("Sweep").RenderTransform; transform.BeginAnimation(TranslateTransform.XProperty, null); transform.X = 210; }
         if (frame == InstallStage.Failed) { Part<TextBlock>("Detail").Text = "La signature du paquet n’a pas pu être validée. Téléchargez l’installeur depuis oblaro.fr."; }
         foreach (double scale in new[] { 1.0, 1.5 }) {
-          double s = scale;
           FrameworkElement root = (FrameworkElement)window.Content;
           // The window is never shown, so layout is forced at the fixed 760x540 size before
           // rendering.
@@ -185,11 +184,11 @@ namespace Oblaro.Installer {
           root.UpdateLayout();
           // Raising the DPI along with the pixel size renders the same layout at a higher
           // resolution rather than a larger one.
-          RenderTargetBitmap render = new RenderTargetBitmap((int)(760 * s), (int)(540 * s), 96 * s, 96 * s, System.Windows.Media.PixelFormats.Pbgra32);
+          RenderTargetBitmap render = new RenderTargetBitmap((int)(760 * scale), (int)(540 * scale), 96 * scale, 96 * scale, System.Windows.Media.PixelFormats.Pbgra32);
           render.Render(root);
           PngBitmapEncoder encoder = new PngBitmapEncoder();
           encoder.Frames.Add(BitmapFrame.Create(render));
-          using (FileStream stream = File.Create(Path.Combine(output, frame + "-" + (int)(100 * s) + ".png"))) encoder.Save(stream);
+          using (FileStream stream = File.Create(Path.Combine(output, frame + "-" + (int)(100 * scale) + ".png"))) encoder.Save(stream);
         }
       }
     }
