@@ -259,9 +259,9 @@ internal static class Program {
     return Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(payload));
   }
 
-  private static string Value(Dictionary<string, object> value, string key) {
+  private static string Value(Dictionary<string, object> message, string key) {
     object result;
-    if (value == null || !value.TryGetValue(key, out result) || result == null) return string.Empty;
+    if (message == null || !message.TryGetValue(key, out result) || result == null) return string.Empty;
     return Convert.ToString(result);
   }
 
@@ -450,7 +450,7 @@ internal static class ComputerCommand {
               for (int count; (count = reader.BaseStream.Read(bytes, 0, bytes.Length)) > 0;) { count = decoder.GetChars(bytes,0,count,chars,0,false); lock (outputLock) { long remaining = 64000 - buffer.Length; if (count > remaining) truncated = true; if (remaining > 0) buffer.Append(chars, 0, (int)Math.Min(remaining, count)); } } } catch { lock (outputLock) truncated = true; } }){IsBackground=true};
           thread.Start(); return thread;
         };
-        var out1 = copy(process.StandardOutput, standardOutput); var out2 = copy(process.StandardError, standardError);
+        var outputCopy = copy(process.StandardOutput, standardOutput); var errorCopy = copy(process.StandardError, standardError);
         var watch = Stopwatch.StartNew(); bool completed = false;
         while (watch.ElapsedMilliseconds < timeout) {
           // The wait is the remaining time clamped to 1..2000 ms, so a progress line goes out at
@@ -466,7 +466,7 @@ internal static class ComputerCommand {
         }
         // After exit the pipes may still hold data; half a second per reader is allowed, and if
         // either is still running the output is marked truncated.
-        if (completed) { if (!out1.Join(500) || !out2.Join(500)) lock (outputLock) truncated = true; }
+        if (completed) { if (!outputCopy.Join(500) || !errorCopy.Join(500)) lock (outputLock) truncated = true; }
         lock (outputLock) {
           // On timeout the process is not killed here; returning and exiting closes the job
           // handle, which stops the processes as the message states.
